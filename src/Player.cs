@@ -163,7 +163,7 @@ public class Player : NetworkBehaviour
 
     [Networked]
     [OnChangedRender(nameof(OnChangeHasSword))]
-    private bool hasSword { get; set; }
+    public bool hasSword { get; set; }
 
     private int _level;
 

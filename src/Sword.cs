@@ -141,7 +141,7 @@ public class Sword : NetworkBehaviour
 
     [Networked]
     [SerializeField]
-    private int level { get; set; } = 1;
+    public int level { get; set; } = 1;
 
     [Networked]
     private PlayerRef pickUpPlayer { get; set; } = PlayerRef.None;
