@@ -149,9 +149,10 @@ public class GameManager : MonoBehaviour
         }
         else
         {
-            // On failure _pvpRunner stays set, so isPvpRunning still reports true until Shutdown
-            // is called.
+            // On failure the runner is let go and the player walks back to the lobby.
             Debug.LogError(result.ShutdownReason);
+            Shutdown();
+            RestartLobby();
         }
     }
 

@@ -6,10 +6,15 @@ public class Room_Init : StateBehaviour
 {
     private List<PlayerRef> _readyPlayerList = new List<PlayerRef>();
 
+    protected override void OnExitState()
+    {
+        // Cleared on each exit so reports from an earlier round don't count, while one that comes
+        // before this client enters is kept.
+        _readyPlayerList.Clear();
+    }
+
     protected override void OnEnterStateRender()
     {
-        // Cleared on each entry so reports from an earlier round don't count.
-        _readyPlayerList.Clear();
         GameManager.instance.isFlip = !Runner.IsSharedModeMasterClient;
         // Each client announces itself to everyone; duplicates are ignored and the state advances
         // once MaxPlayers have reported.

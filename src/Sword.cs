@@ -128,9 +128,8 @@ public class Sword : NetworkBehaviour
     {
         get
         {
-            // After one second from spawn it is never locked; before that, only once someone has
-            // picked it up.
-            if (_spawnTime + 1.0f < Runner.SimulationTime)
+            // Locked once someone has picked it up, in its first second or after.
+            if (_spawnTime + 1.0f < Runner.SimulationTime && pickUpPlayer.IsNone)
             {
                 return false;
             }

@@ -124,11 +124,14 @@ namespace Fusion
         public SessionInfo SessionInfo { get; private set; }
         public bool IsSharedModeMasterClient => GameMode == GameMode.Shared;
         public float SimulationTime => _ticks * Time.fixedDeltaTime;
+        // When set, StartGame fails with this reason, as when the service can't be reached.
+        public static string failReason;
 
         // Single: one local player with authority over all. Shared: a new session whose master client is
         // the local player.
         public Task<StartGameResult> StartGame(StartGameArgs args)
         {
+            if (failReason != null) return Task.FromResult(new StartGameResult { ShutdownReason = failReason });
             GameMode = args.GameMode;
             LocalPlayer = new PlayerRef(++_players);
             SessionInfo = new SessionInfo { PlayerCount = 1, MaxPlayers = args.PlayerCount };
@@ -256,6 +259,7 @@ namespace Fusion.Addons.FSM
         public IStateMachine Machine { get; internal set; }
         protected internal virtual void OnEnterState() { }
         protected internal virtual void OnEnterStateRender() { }
+        protected internal virtual void OnExitState() { }
         protected internal virtual void OnFixedUpdate() { }
         protected internal virtual void OnRender() { }
     }
@@ -280,6 +284,7 @@ namespace Fusion.Addons.FSM
         {
             var next = _states.FirstOrDefault(s => s is T);
             if (next == null || next == _active) return false;
+            _active?.OnExitState();
             _active = next;
             _rendered = false;
             _enteredAt = next.Runner.SimulationTime;

@@ -120,8 +120,6 @@ public class LobbyTests : GameTest
         Assert.True(sword.isLocked);
         sword.Rpc_PickUp(Game.lobbyEnemy);
         Assert.False(Game.lobbyEnemy.hasSword);
-        Host.Step(51);
-        Assert.False(sword.isLocked);
     }
 
     [Fact]

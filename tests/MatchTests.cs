@@ -74,6 +74,32 @@ public class MatchTests : GameTest
     }
 
     [Fact]
+    public void ASearchThatCannotStartReturnsToTheLobby()
+    {
+        Host.Step(1);
+        NetworkRunner.failReason = "unreachable";
+        Join();
+        NetworkRunner.failReason = null;
+        Assert.False(Game.isPvpRunning);
+        Assert.Equal("", Notice);
+        Host.Step(100);
+        Assert.True(Me.isControllerable);
+        Assert.True(Object.FindObjectOfType<Sword>() != null);
+    }
+
+    [Fact]
+    public void AnInitReportBeforeOursStillCounts()
+    {
+        Join();
+        for (var i = 0; i < 300 && State is not Room_Found; i++) Host.Step(1);
+        var remote = (PlayerRef)Get(opponent, "_me");
+        opponent.gameObject.SetActive(false);
+        NetworkRunner.instances[^1].RemoteRpc(remote, Room.instance.GetComponent<Room_Init>(), "Rpc_InitDone", remote);
+        for (var i = 0; i < 300 && State is not Room_Ready; i++) Host.Step(1);
+        Assert.IsType<Room_Ready>(State);
+    }
+
+    [Fact]
     public void EscapeWhileWaitingCancelsTheSearch()
     {
         Join();
