@@ -84,15 +84,15 @@ public class Player : NetworkBehaviour
     }
 
     public bool isForceMoving { get; private set; }
-    private Coroutine _foeceMoveCoroutine;
+    private Coroutine _forceMoveCoroutine;
     public void ForceMove(Vector3 destination, Action onComplete = null)
     {
-        if (_foeceMoveCoroutine != null)
+        if (_forceMoveCoroutine != null)
         {
-            StopCoroutine(_foeceMoveCoroutine);
-            _foeceMoveCoroutine = null;
+            StopCoroutine(_forceMoveCoroutine);
+            _forceMoveCoroutine = null;
         }
-        _foeceMoveCoroutine = StartCoroutine(Process_ForceMove(destination, onComplete));
+        _forceMoveCoroutine = StartCoroutine(Process_ForceMove(destination, onComplete));
     }
     private IEnumerator Process_ForceMove(Vector3 destination, Action onComplete)
     {
@@ -533,9 +533,9 @@ public class Player : NetworkBehaviour
     #endregion
     public float knockbackPower;
     #region 넉백
-    private void Knockback(float directionX, float direcitonY)
+    private void Knockback(float directionX, float directionY)
     {
-        Knockback(new Vector2(directionX, direcitonY));
+        Knockback(new Vector2(directionX, directionY));
     }
     private void Knockback(Vector2 direction)
     {

@@ -12,10 +12,10 @@ public class Room_Found : StateBehaviour
     {
         GameManager.instance.noticeLabel.text = "";
         // Runs per client on the render side; OnFixedUpdate only advances once it sets _isDone.
-        StartCoroutine(Precess_Match());
+        StartCoroutine(Process_Match());
     }
 
-    private IEnumerator Precess_Match()
+    private IEnumerator Process_Match()
     {
         var enemy = GameManager.instance.lobbyEnemy;
 

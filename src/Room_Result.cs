@@ -9,10 +9,10 @@ public class Room_Result : StateBehaviour
     {
         Room.instance.player.isControllerable = false;
         
-        StartCoroutine(Precess_Result());
+        StartCoroutine(Process_Result());
     }
 
-    private IEnumerator Precess_Result()
+    private IEnumerator Process_Result()
     {
         // Three real seconds of slow motion; a realtime wait keeps 0.2 scale from stretching it to
         // 15 game seconds.

@@ -6,7 +6,7 @@ public class Sign : MonoBehaviour
     [SerializeField]
     private Text _label;
 
-    private bool _isTiggered;
+    private bool _isTriggered;
 
     private void Update()
     {
@@ -18,7 +18,7 @@ public class Sign : MonoBehaviour
             return;
         }
 
-        if (_isTiggered)
+        if (_isTriggered)
         {
             _label.text = "[ENTER]\n참가하기";
 
@@ -36,11 +36,11 @@ public class Sign : MonoBehaviour
     private void OnTriggerEnter2D(Collider2D other)
     {
         // Any collider counts; one exit clears the flag even if another collider is still inside.
-        _isTiggered = true;
+        _isTriggered = true;
     }
 
     private void OnTriggerExit2D(Collider2D other)
     {
-        _isTiggered = false;
+        _isTriggered = false;
     }
 }

@@ -24,7 +24,7 @@ public class Sword : NetworkBehaviour
     [SerializeField]
     private int sortingOrder { get; set; }
 
-    [Networked, OnChangedRender(nameof(OnChangeInSpin))]
+    [Networked, OnChangedRender(nameof(OnChangeIsSpin))]
     [SerializeField]
     private bool isSpin { get; set; }
 
@@ -77,7 +77,7 @@ public class Sword : NetworkBehaviour
         }
     }
 
-    private void OnChangeInSpin()
+    private void OnChangeIsSpin()
     {
         // The animator needs a bool parameter named "isSpin".
         _animator.SetBool(nameof(isSpin), isSpin);
