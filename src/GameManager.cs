@@ -62,14 +62,14 @@ public class GameManager : MonoBehaviour
                 // The wall is made a trigger so the player can pass from the spawn point to the
                 // ready point, and becomes solid again only once ForceMove reports arrival.
                 _wallCollider.isTrigger = true;
-                player.isControllerable = true;
+                player.isControllable = true;
                 player.ForceMove(playerInfoList[0].readyTr.position, () => _wallCollider.isTrigger = false);
                 lobbyPlayer = player;
             }
 
             if (_lobbyRunner.Spawn(enemyPrefab, playerInfoList[1].readyTr.position, null).TryGetComponent(out Player enemy))
             {
-                enemy.isControllerable = false;
+                enemy.isControllable = false;
                 // The opponent exists in the lobby from the start but stays hidden and
                 // uncontrolled.
                 enemy.gameObject.SetActive(false);
@@ -91,14 +91,14 @@ public class GameManager : MonoBehaviour
         // empty string for any value below zero.
         playerInfoList[1].winCount = -1;
         lobbyPlayer.gameObject.SetActive(true);
-        lobbyPlayer.isControllerable = false;
+        lobbyPlayer.isControllable = false;
         lobbyPlayer.hasSword = false;
         lobbyPlayer.level = 0;
         // Control is withheld until the walk back to the ready point finishes, and the wall closes
         // in the same callback.
         lobbyPlayer.ForceMove(playerInfoList[0].readyTr.position, () =>
         {
-            lobbyPlayer.isControllerable = true;
+            lobbyPlayer.isControllable = true;
             isWallOpen = false;
         });
         // A new lobby sword is spawned on each restart; StartGame despawns the previous one.
@@ -119,7 +119,7 @@ public class GameManager : MonoBehaviour
     public async void StartGame()
     {
         lobbyPlayer.hasSword = false;
-        lobbyPlayer.isControllerable = false; // 조작 제한
+        lobbyPlayer.isControllable = false; // 조작 제한
         lobbyPlayer.ForceMove(playerInfoList[0].matchTr.position, null); // 매칭 포지션으로 이동
         // The null check keeps a second StartGame, after the sword is already gone, from
         // despawning nothing.

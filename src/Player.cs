@@ -263,7 +263,7 @@ public class Player : NetworkBehaviour
     [OnChangedRender(nameof(OnChangeIsGround))]
     private bool isGrounded { get; set; } = true;
     #region 번개처리
-    public bool isControllerable { get; set; }
+    public bool isControllable { get; set; }
     #endregion
     public override void Spawned()
     {
@@ -298,7 +298,7 @@ public class Player : NetworkBehaviour
             return;
         }
 
-        if (isControllerable == false)
+        if (isControllable == false)
         {
             return;
         }
@@ -336,7 +336,7 @@ public class Player : NetworkBehaviour
             return;
         }
 
-        if (isControllerable == false || isForceMoving == true)
+        if (isControllable == false || isForceMoving == true)
             return;
 
         var x = 0f;

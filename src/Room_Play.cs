@@ -7,7 +7,7 @@ public class Room_Play : StateBehaviour
     {
         GameManager.instance.noticeLabel.text = "";
         // Only the local player is given control here.
-        Room.instance.player.isControllerable = true;
+        Room.instance.player.isControllable = true;
     }
 
     protected override void OnRender()

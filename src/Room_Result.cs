@@ -7,7 +7,7 @@ public class Room_Result : StateBehaviour
 {
     protected override void OnEnterStateRender()
     {
-        Room.instance.player.isControllerable = false;
+        Room.instance.player.isControllable = false;
         
         StartCoroutine(Process_Result());
     }

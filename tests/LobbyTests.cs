@@ -60,7 +60,7 @@ public class LobbyTests : GameTest
         Assert.Equal("도전자", Game.playerInfoList[0].winCountLabel.text);
         Near(-4, 0, Me.transform.position);
         Assert.False(Game.isWallOpen);
-        Assert.True(Me.isControllerable);
+        Assert.True(Me.isControllable);
         Assert.False(Game.lobbyEnemy.gameObject.activeSelf);
         Assert.Contains("SwordLand", Sounds());
         Assert.Equal(-3, Object.FindObjectOfType<Sword>().GetComponent<SpriteRenderer>().sortingOrder);

@@ -15,7 +15,7 @@ public class MatchTests : GameTest
     private static void Join()
     {
         Host.Step(1);
-        for (var i = 0; i < 300 && !(Me.isControllerable && !Me.isForceMoving); i++) Host.Step(1);
+        for (var i = 0; i < 300 && !(Me.isControllable && !Me.isForceMoving); i++) Host.Step(1);
         Hold(KeyCode.RightArrow, 40);
         Hold(KeyCode.Return);
     }
@@ -83,7 +83,7 @@ public class MatchTests : GameTest
         Assert.False(Game.isPvpRunning);
         Assert.Equal("", Notice);
         Host.Step(100);
-        Assert.True(Me.isControllerable);
+        Assert.True(Me.isControllable);
         Assert.True(Object.FindObjectOfType<Sword>() != null);
     }
 
@@ -114,7 +114,7 @@ public class MatchTests : GameTest
         Assert.Equal(5, Camera.main.orthographicSize, 2);
         Assert.Equal(1, Game.titleUI.alpha);
         Near(-4, 0, Me.transform.position);
-        Assert.True(Me.isControllerable);
+        Assert.True(Me.isControllable);
     }
 
     [Fact]
@@ -130,7 +130,7 @@ public class MatchTests : GameTest
         Assert.Equal(new[] { "", "3", "2", "1", "START" }, notices);
         Assert.False(Me.gameObject.activeSelf);
         Assert.False(Game.lobbyEnemy.gameObject.activeSelf);
-        Assert.True(Fighter.isControllerable);
+        Assert.True(Fighter.isControllable);
         Assert.NotNull(Object.FindObjectOfType<Sword>());
         Assert.Equal(0f, Foe.transform.localScale.x + 1);
         Host.Step(50);
@@ -150,7 +150,7 @@ public class MatchTests : GameTest
         Near(2.6f, 0, Me.transform.position);
         Host.Step(200);
         Near(-4, 0, Me.transform.position);
-        Assert.True(Me.isControllerable);
+        Assert.True(Me.isControllable);
         Assert.Equal(1, Game.titleUI.alpha);
         Assert.NotNull(Object.FindObjectOfType<Sword>());
 
