@@ -48,7 +48,7 @@ public class Player : NetworkBehaviour
         }
     }
     #endregion
-    #region OnStatusChaned
+    #region OnChangeStatus
     void OnChangeStatus()
     {
         switch (status)
@@ -262,7 +262,7 @@ public class Player : NetworkBehaviour
     [Networked]
     [OnChangedRender(nameof(OnChangeIsGround))]
     private bool isGrounded { get; set; } = true;
-    #region 번개처리
+    #region 조작
     public bool isControllable { get; set; }
     #endregion
     public override void Spawned()
@@ -411,7 +411,7 @@ public class Player : NetworkBehaviour
         _animator.SetFloat("speed", Mathf.Abs(velocity.x));
     }
 
-    #region 진폭
+    #region 달리기연출
     
     void OnRun()
     {
@@ -471,11 +471,11 @@ public class Player : NetworkBehaviour
 
         if(Room.isReady)
         {
-            var player = Room.instance.enemy;
-            if(player._collider.IsTouching(_attackCheckCollider))
+            var enemy = Room.instance.enemy;
+            if(enemy._collider.IsTouching(_attackCheckCollider))
             {
                 CreateSpriteEffect("Hit", _hitPos.position);
-                player.Rpc_Hit(player.Object.StateAuthority, this, _attackBeginTime);
+                enemy.Rpc_Hit(enemy.Object.StateAuthority, this, _attackBeginTime);
             }
         }        
     }
