@@ -214,8 +214,7 @@ public class GameManager : MonoBehaviour
         // Several sources let up to maxSfxCount clips overlap before a source is reused.
         for (var i = 0; i < maxSfxCount; i++)
         {
-            AudioSource source = gameObject.AddComponent<AudioSource>();
-            _sfxAudioSourceList.Add(source);
+            _sfxAudioSourceList.Add(gameObject.AddComponent<AudioSource>());
         }
 
         sfxVolume = 0.5f;
@@ -245,8 +244,7 @@ public class GameManager : MonoBehaviour
     {
         // Loads from a Resources/Sounds folder on every call; an unknown key gives null and plays
         // nothing.
-        AudioClip clip = Resources.Load<AudioClip>($"Sounds/{key}");
-        PlaySfx(clip);
+        PlaySfx(Resources.Load<AudioClip>($"Sounds/{key}"));
     }
 
     public void PlaySfx(AudioClip clip)
